@@ -628,7 +628,7 @@ namespace Talrenia.AspNetCore.Mvc
 			{
 				var modelStateErrors = ModelState
 					.Where(m => m.Value != null && m.Value.Errors.Count > 0).ToList();
-				var errors = ModelState
+				var errors = modelStateErrors
 					.ToDictionary(kvp => kvp.Key, kvp => kvp.Value.Errors
 						.Select(e => e.ErrorMessage).ToArray());
 				return errors;

@@ -328,7 +328,9 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
                 Take = request.Take
             };
             var dsResult1 = await queryable.ToDataSourceResultAsync(mainQueryRequest, cancellationToken);
-            var dsResult = await dsResult1.Data.ToDataSourceResultAsync(request, cancellationToken);
+            // The second pass is given one page of rows already, so it groups them without paging.
+            var groupRequest = new DataSourceRequest { Aggregates = request.Aggregates, Groups = request.Groups, Sorts = request.Sorts };
+            var dsResult = await dsResult1.Data.ToDataSourceResultAsync(groupRequest, cancellationToken);
             // The second pass sees only one page of rows, so the total from the first pass is kept
             // instead.
             dsResult.Total = dsResult1.Total;

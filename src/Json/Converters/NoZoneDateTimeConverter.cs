@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-namespace Talrenia.AspNetCore.Mvc
+namespace Talrenia.AspNetCore.Mvc.Json.Converters
 { 
   /// <summary>
   /// Writes dates as plain text in DateFormat with no zone, so the browser reads them as given;

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 
-namespace Talrenia.AspNetCore.Mvc
+namespace Talrenia.AspNetCore.Mvc.Json.Converters
 { 
   public class UTCDateTimeConverter : DateTimeConverterBase
   {
@@ -24,9 +24,10 @@ namespace Talrenia.AspNetCore.Mvc
 
     public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
     {
-      // Appends Z to the round-trip form, so only values already in UTC stay correct; a Utc-kind
-      // value would end in ZZ.
-      string text = ((System.DateTime)value).ToString("o") + "Z";
+      // Writes the round-trip form in UTC: a Local value is converted, an Unspecified one is taken
+      // as UTC.
+      var date = (System.DateTime)value;
+      string text = System.DateTime.SpecifyKind(date.Kind == System.DateTimeKind.Local ? date.ToUniversalTime() : date, System.DateTimeKind.Utc).ToString("o");
 
       writer.WriteValue(text);
     }
