@@ -145,8 +145,8 @@ namespace Kendo.Mvc.Extensions
         /// </summary>
         public static object SerializeErrors(this ModelStateDictionary modelState)
         {
-            return modelState.Where(entry => entry.Value.Errors.Count > 0)
-                .ToDictionary(entry => entry.Key, entry => new { errors = entry.Value.Errors.Select(error => error.ErrorMessage).ToArray() });
+            return modelState.Where(entry => entry.Value!.Errors.Count > 0)
+                .ToDictionary(entry => entry.Key, entry => new { errors = entry.Value!.Errors.Select(error => error.ErrorMessage).ToArray() });
         }
     }
 }
