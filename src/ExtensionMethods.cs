@@ -1072,10 +1072,9 @@ function " + fieldData + "() { ";
 						new SelectListItem() { Text = "", Value = "" });
 			}
 
-			// This runs after the blank step, so a null or empty CurrentValue matches the blank
-			// entry and adds no invalid row. Otherwise a current value missing from the list is
-			// appended as "{value} - Invalid" so it can still be selected.
-			if (ShowInvalid)
+			// A null or empty CurrentValue adds no invalid row. Otherwise a current value missing
+			// from the list is appended as "{value} - Invalid" so it can still be selected.
+			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
 				if (!LookupValues.Any(a => a.Value == (CurrentValue ?? "")))
 					LookupValues.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
@@ -1103,7 +1102,7 @@ function " + fieldData + "() { ";
 			}
 
 
-			if (ShowInvalid)
+			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
 				if (!LookupValues.Any(a => a.Value == (CurrentValue ?? "")))
 					LookupValues.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
@@ -1132,7 +1131,7 @@ function " + fieldData + "() { ";
 						new SelectListItem() { Text = "", Value = "" });
 			}
 
-			if (ShowInvalid)
+			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
 				if (!Codes.Any(a => a.Value == (CurrentValue ?? "")))
 					Codes.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
@@ -1152,7 +1151,7 @@ function " + fieldData + "() { ";
 						new SelectListItem() { Text = "", Value = "" });
 			}
 
-			if (ShowInvalid)
+			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
 				if (!codes.Any(a => a.Value == (CurrentValue ?? "")))
 					codes.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });

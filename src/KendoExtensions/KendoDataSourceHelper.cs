@@ -209,7 +209,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
                     // Reads the rows through the provider's async enumerator when the query
                     // supports it, so a database query can honour the cancellation path without
                     // blocking a thread.
-                    await using var enumerator = asyncSource.GetAsyncEnumerator();
+                    await using var enumerator = asyncSource.GetAsyncEnumerator(cancellationToken);
 
                     while (await enumerator.MoveNextAsync())
                     {
@@ -234,7 +234,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
 
             if (source is IAsyncEnumerable<TModel> asyncSource2)
             {
-                await using var enumerator = asyncSource2.GetAsyncEnumerator();
+                await using var enumerator = asyncSource2.GetAsyncEnumerator(cancellationToken);
 
                 while (await enumerator.MoveNextAsync())
                 {
@@ -331,9 +331,10 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
             // The second pass is given one page of rows already, so it groups them without paging.
             var groupRequest = new DataSourceRequest { Aggregates = request.Aggregates, Groups = request.Groups, Sorts = request.Sorts };
             var dsResult = await dsResult1.Data.ToDataSourceResultAsync(groupRequest, cancellationToken);
-            // The second pass sees only one page of rows, so the total from the first pass is kept
-            // instead.
+            // The second pass sees only one page of rows, so the total and the aggregates over all
+            // filtered rows from the first pass are kept instead.
             dsResult.Total = dsResult1.Total;
+            dsResult.AggregateResults = dsResult1.AggregateResults;
             return dsResult;
         }
     }

@@ -25,6 +25,7 @@ namespace Talrenia.AspNetCore.Mvc.Tests
             Assert.Equal(utc, JsonConvert.DeserializeObject<Stamp>("{\"At\":\"2024-03-05T13:04:05Z\"}", new UTCDateTimeConverter())!.At!.Value.ToUniversalTime());
             Assert.Null(JsonConvert.DeserializeObject<Stamp>("{\"At\":null}", new NoZoneDateTimeConverter())!.At);
             Assert.Equal("{\"At\":\"2024/03/05\"}", JsonConvert.SerializeObject(new Stamp { At = utc }, new NoZoneDateTimeConverter()));
+            Assert.Equal(utc.Date, JsonConvert.DeserializeObject<Stamp>("{\"At\":\"2024/03/05\"}", new NoZoneDateTimeConverter())!.At);
         }
 
         public class Entity

@@ -71,8 +71,11 @@ namespace Talrenia.AspNetCore.Mvc.Tests
         public async Task GroupFix_GroupsTheRequestedPageAndKeepsItsTotal()
         {
             using var db = TestDb.Seeded();
-            var result = await db.Codes.ToDataSourceResultAsyncGroupFix(Request(2, new GroupDescriptor { Member = "Kind" }), CancellationToken.None);
+            var request = Request(2, new GroupDescriptor { Member = "Kind" });
+            request.Aggregates.Add(new AggregateDescriptor { Aggregates = { new AggregateFunction { Member = "Amount", Method = AggregateMethod.Sum } } });
+            var result = await db.Codes.ToDataSourceResultAsyncGroupFix(request, CancellationToken.None);
             Assert.Equal(6, result.Total);
+            Assert.Equal(new object[] { 21m }, result.AggregateResults!.Select(a => a.Value));
             var groups = result.Data!.Cast<AggregateFunctionsGroup>().ToList();
             Assert.Equal(new object[] { "even", "odd" }, groups.Select(g => g.Key));
             Assert.Equal(new[] { 4, 3 }, groups.SelectMany(g => g.Items.Cast<CodeRow>()).Select(c => c.Id));

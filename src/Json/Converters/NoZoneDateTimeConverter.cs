@@ -5,7 +5,7 @@ namespace Talrenia.AspNetCore.Mvc.Json.Converters
 { 
   /// <summary>
   /// Writes dates as plain text in DateFormat with no zone, so the browser reads them as given;
-  /// reading expects the reader to already yield a DateTime.
+  /// reading takes a DateTime from the reader or parses text written in DateFormat.
   /// </summary>
   public class NoZoneDateTimeConverter : DateTimeConverterBase
   {
@@ -21,6 +21,11 @@ namespace Talrenia.AspNetCore.Mvc.Json.Converters
 
     public override object ReadJson(JsonReader reader, System.Type objectType, object existingValue, JsonSerializer serializer)
     {
+      if (reader.Value is string text)
+      {
+        return System.DateTime.ParseExact(text, this.DateFormat, System.Globalization.CultureInfo.InvariantCulture);
+      }
+
       if (reader.Value != null)
       {
         return (System.DateTime)reader.Value;
@@ -31,7 +36,7 @@ namespace Talrenia.AspNetCore.Mvc.Json.Converters
 
     public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
     {
-      string text = ((System.DateTime)value).ToString(this.DateFormat);
+      string text = ((System.DateTime)value).ToString(this.DateFormat, System.Globalization.CultureInfo.InvariantCulture);
 
       writer.WriteValue(text);
     }
