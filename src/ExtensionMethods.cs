@@ -74,7 +74,7 @@ namespace Talrenia.AspNetCore.Mvc
 		public static ModelStateTracker ToModelStateTracker(this ModelStateDictionary msdict)
 		{
 			var tracker = new ModelStateTracker();
-			tracker.AddErrors((IDictionary<string, string[]>)ToDictionaryStringArray(msdict));
+			tracker.AddErrors(ToDictionaryStringArray(msdict));
 			return tracker;
 		}
 
@@ -663,9 +663,9 @@ namespace Talrenia.AspNetCore.Mvc
 			// intervalMinutes must be positive: zero throws DivideByZeroException, and values over
 			// 60 give n = 0 and an empty list. It is expected to divide 60. Example: 15 gives n =
 			// 4 and 96 entries from 00:00 to 23:45.
-			var n = 60 / (int)intervalMinutes;
+			var n = 60 / intervalMinutes;
 
-			List<TimeSpan> timeIntervals = Enumerable.Range(0, 24 * n).Select(x => TimeSpan.FromMinutes(x * (int)intervalMinutes)).ToList();
+			List<TimeSpan> timeIntervals = Enumerable.Range(0, 24 * n).Select(x => TimeSpan.FromMinutes(x * intervalMinutes)).ToList();
 
 			string htmlComponent = @"<input list=""" + modelProperty + @"List" + @""" id=""" + modelProperty + @"ListValue"" class=""form-control"" /><datalist id=""" + modelProperty + @"List" + @""">";
 
@@ -684,9 +684,9 @@ namespace Talrenia.AspNetCore.Mvc
 
 		public static List<SelectListItem> GetTimePickerValues(int intervalMinutes)
 		{
-			var n = 60 / (int)intervalMinutes;
+			var n = 60 / intervalMinutes;
 
-			List<TimeSpan> timeIntervals = Enumerable.Range(0, 24 * n).Select(x => TimeSpan.FromMinutes(x * (int)intervalMinutes)).ToList();
+			List<TimeSpan> timeIntervals = Enumerable.Range(0, 24 * n).Select(x => TimeSpan.FromMinutes(x * intervalMinutes)).ToList();
 
 			List<SelectListItem> listItems = timeIntervals.Select(a =>
 			{

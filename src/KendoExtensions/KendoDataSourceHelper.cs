@@ -27,7 +27,7 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
         public static async Task<DataSourceResult> ToDataSourceResultAsync(this IQueryable queryable, DataSourceRequest request, CancellationToken cancellationToken)
         {
             // Runs the pipeline without model state, so Errors is never set.
-            return await queryable.ToDataSourceResultAsync(request, (ModelStateDictionary)null, cancellationToken);
+            return await queryable.ToDataSourceResultAsync(request, null, cancellationToken);
         }
 
         public static async Task<DataSourceResult> ToDataSourceResultAsync(this IQueryable queryable, DataSourceRequest request, ModelStateDictionary modelState, CancellationToken cancellationToken)
