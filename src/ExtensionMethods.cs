@@ -79,18 +79,18 @@ namespace Talrenia.AspNetCore.Mvc
 		}
 
 		public static void AddModelErrors(this ModelStateDictionary ModelState,
-			IReadOnlyDictionary<string, IReadOnlyCollection<string>> modelState)
+			IReadOnlyDictionary<string, IReadOnlyCollection<string>> errors)
 		{
 			// Each message is added separately, so duplicate messages appear twice.
-			foreach (var kvp in modelState)
+			foreach (var kvp in errors)
 				foreach (var msg in kvp.Value)
 					ModelState.AddModelError(kvp.Key, msg);
 		}
 
 		public static void AddModelErrors(this ModelStateDictionary ModelState,
-			IReadOnlyDictionary<string, IReadOnlySet<string>> modelState)
+			IReadOnlyDictionary<string, IReadOnlySet<string>> errors)
 		{
-			foreach (var kvp in modelState)
+			foreach (var kvp in errors)
 				foreach (var msg in kvp.Value)
 					ModelState.AddModelError(kvp.Key, msg);
 		}

@@ -13,11 +13,7 @@ namespace Talrenia.AspNetCore.Mvc
             var routes = endpointDataSources.SelectMany(es => es.Endpoints).OfType<RouteEndpoint>();
 
             var controllerActionDescriptor = routes
-                .Select(e =>
-                {
-                    var firstSector = e.Metadata.OfType<ControllerActionDescriptor>().FirstOrDefault();
-                    return firstSector;
-                })
+                .Select(e => e.Metadata.OfType<ControllerActionDescriptor>().FirstOrDefault())
                 .Where(e => e != null
                     && e.ControllerName == controllerName
                     && e.ActionName == actionName

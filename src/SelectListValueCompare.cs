@@ -21,9 +21,9 @@ namespace Talrenia.AspNetCore.Mvc
 
             return ((x.Value ?? "") == (y.Value ?? ""));
         }
-        public int GetHashCode(SelectListItem codeh)
+        public int GetHashCode(SelectListItem obj)
         {
-            return (codeh.Value ?? "").GetHashCode();
+            return (obj.Value ?? "").GetHashCode();
         }
     }
 }

@@ -20,11 +20,11 @@ namespace Talrenia.AspNetCore.Mvc.DependencyInjection
 			where TService : class
 			where TImplementation : class, TService
 		{
-			var serviceInterface = new ServiceDescriptor(typeof(TService), typeof(TImplementation), ServiceLifetime.Scoped);
-			services.Add(serviceInterface);
+			var serviceDescriptor = new ServiceDescriptor(typeof(TService), typeof(TImplementation), ServiceLifetime.Scoped);
+			services.Add(serviceDescriptor);
 			// The concrete-type registration gets its own descriptor, so within one scope TService
 			// and TImplementation resolve to two separate instances.
-			var concrete = CloneServiceDescriptorWithImplementation<TImplementation>(serviceInterface);
+			var concrete = CloneServiceDescriptorWithImplementation<TImplementation>(serviceDescriptor);
 			services.Add(concrete);
 			if (addAllInterfaces)
 			{
@@ -54,11 +54,11 @@ namespace Talrenia.AspNetCore.Mvc.DependencyInjection
 			where TService : class
 			where TImplementation : class, TService
 		{
-			var serviceInterface = new ServiceDescriptor(typeof(TService), implementationFactory, ServiceLifetime.Scoped);
-			services.Add(serviceInterface);
+			var serviceDescriptor = new ServiceDescriptor(typeof(TService), implementationFactory, ServiceLifetime.Scoped);
+			services.Add(serviceDescriptor);
 			// The factory runs separately for each service type, so each type gets its own result
 			// per scope.
-			var concrete = CloneServiceDescriptorWithImplementation<TImplementation>(serviceInterface);
+			var concrete = CloneServiceDescriptorWithImplementation<TImplementation>(serviceDescriptor);
 			services.Add(concrete);
 			return services;
 		}
@@ -71,8 +71,8 @@ namespace Talrenia.AspNetCore.Mvc.DependencyInjection
 				.ToList();
 			foreach (var service in existingServices)
 			{
-				var serviceInterface = CloneServiceDescriptorWithImplementation<TImplementation>(service);
-				services.Add(serviceInterface);
+				var serviceDescriptor = CloneServiceDescriptorWithImplementation<TImplementation>(service);
+				services.Add(serviceDescriptor);
 			}
 			return services;
 		}
@@ -83,23 +83,23 @@ namespace Talrenia.AspNetCore.Mvc.DependencyInjection
 		/// </summary>
 		private static ServiceDescriptor CloneServiceDescriptorWithImplementation<TImplementation>(ServiceDescriptor service)
 		{
-			ServiceDescriptor serviceInterface;
+			ServiceDescriptor serviceDescriptor;
 			if (service.ImplementationType is not null)
 			{
-				serviceInterface = new ServiceDescriptor(typeof(TImplementation), service.ImplementationType, service.Lifetime);
+				serviceDescriptor = new ServiceDescriptor(typeof(TImplementation), service.ImplementationType, service.Lifetime);
 			}
 			else if (service.ImplementationFactory is not null)
 			{
-				serviceInterface = new ServiceDescriptor(typeof(TImplementation), service.ImplementationFactory, service.Lifetime);
+				serviceDescriptor = new ServiceDescriptor(typeof(TImplementation), service.ImplementationFactory, service.Lifetime);
 			}
 			else
 			{
 				// A descriptor built from an instance is always a singleton, matching how instance
 				// registrations behave.
-				serviceInterface = new ServiceDescriptor(typeof(TImplementation), service.ImplementationInstance!);
+				serviceDescriptor = new ServiceDescriptor(typeof(TImplementation), service.ImplementationInstance!);
 			}
 
-			return serviceInterface;
+			return serviceDescriptor;
 		}
 	}
 }

@@ -327,15 +327,15 @@ namespace Talrenia.AspNetCore.Mvc.KendoExtensions
                 Sorts = request.Sorts,
                 Take = request.Take
             };
-            var dsResult1 = await queryable.ToDataSourceResultAsync(mainQueryRequest, cancellationToken);
+            var pageResult = await queryable.ToDataSourceResultAsync(mainQueryRequest, cancellationToken);
             // The second pass is given one page of rows already, so it groups them without paging.
             var groupRequest = new DataSourceRequest { Aggregates = request.Aggregates, Groups = request.Groups, Sorts = request.Sorts };
-            var dsResult = await dsResult1.Data.ToDataSourceResultAsync(groupRequest, cancellationToken);
+            var groupResult = await pageResult.Data.ToDataSourceResultAsync(groupRequest, cancellationToken);
             // The second pass sees only one page of rows, so the total and the aggregates over all
             // filtered rows from the first pass are kept instead.
-            dsResult.Total = dsResult1.Total;
-            dsResult.AggregateResults = dsResult1.AggregateResults;
-            return dsResult;
+            groupResult.Total = pageResult.Total;
+            groupResult.AggregateResults = pageResult.AggregateResults;
+            return groupResult;
         }
     }
 }

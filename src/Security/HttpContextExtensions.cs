@@ -19,14 +19,14 @@ namespace Talrenia.AspNetCore.Mvc.Security
             var signInManager = context.RequestServices.GetRequiredService<SignInManager<TUser>>();
 
             var user = await userManager.GetUserAsync(context.User);
-            var IsSignedIn = signInManager.IsSignedIn(context.User);
+            var isSignedIn = signInManager.IsSignedIn(context.User);
 
             // A signed-in principal whose user no longer exists is signed out.
-            if (user == null && IsSignedIn)
+            if (user == null && isSignedIn)
             {
                 await signInManager.SignOutAsync();
             }
-            else if (IsSignedIn)
+            else if (isSignedIn)
             {
                 //Revalidate the session every minute
 

@@ -16,14 +16,14 @@ namespace Merlin.Helpers
         protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
         {
             var prop = base.CreateProperty(member, memberSerialization);
-            if (member is PropertyInfo propAttr)
+            if (member is PropertyInfo property)
             {
                 // Both JsonIgnore types are checked because the resolver is driven by
                 // Newtonsoft.Json, which would otherwise ignore the System.Text.Json attribute.
-                var shouldSerialize = !propAttr.GetCustomAttributes<System.Text.Json.Serialization.JsonIgnoreAttribute>().Any();
-                shouldSerialize = shouldSerialize && !propAttr.GetCustomAttributes<Newtonsoft.Json.JsonIgnoreAttribute>().Any();
-                shouldSerialize = shouldSerialize && !propAttr.GetCustomAttributes<ForeignKeyAttribute>().Any();
-                shouldSerialize = shouldSerialize && !propAttr.GetCustomAttributes<InversePropertyAttribute>().Any();
+                var shouldSerialize = !property.GetCustomAttributes<System.Text.Json.Serialization.JsonIgnoreAttribute>().Any();
+                shouldSerialize = shouldSerialize && !property.GetCustomAttributes<Newtonsoft.Json.JsonIgnoreAttribute>().Any();
+                shouldSerialize = shouldSerialize && !property.GetCustomAttributes<ForeignKeyAttribute>().Any();
+                shouldSerialize = shouldSerialize && !property.GetCustomAttributes<InversePropertyAttribute>().Any();
 
                 // The result is computed once per property; the predicate ignores the instance
                 // being serialized.
