@@ -160,7 +160,7 @@ namespace Talrenia.AspNetCore.Mvc
 		/// <param name="htmlHelper">Instance of the HtmlHelper class that extends.</param>
 		/// <param name="name">The name of the input field.</param>
 		/// <param name="value">The value of the input field.</param>
-		/// <param name="htmlAttributes">An object X that contains the HTML attributes to set for the element.</param>
+		/// <param name="htmlAttributes">A dictionary that contains the HTML attributes to set for the element.</param>
 		/// <returns>The validation token from the key found if it exists in the hidden token form</returns>
 		public static HtmlString SecureHidden(this HtmlHelper htmlHelper, string name, object value,
 			IDictionary<string, object> htmlAttributes)
@@ -204,7 +204,7 @@ namespace Talrenia.AspNetCore.Mvc
 		/// <typeparam name="TProperty">The property for the model.</typeparam>
 		/// <param name="htmlHelper">Instance of the HtmlHelper class that extends.</param>
 		/// <param name="expression">The expression of the particular property from the field input.</param>
-		/// <param name="htmlAttributes">An object X that contains the HTML attributes to set for the element.</param>
+		/// <param name="htmlAttributes">A dictionary that contains the HTML attributes to set for the element.</param>
 		/// <returns>The validation token from the key found if it exists in the hidden token form</returns>
 		public static HtmlString SecureHiddenFor<TModel, TProperty>(this HtmlHelper<TModel> htmlHelper,
 			Expression<Func<TModel, TProperty>> expression, IDictionary<string, object> htmlAttributes)
@@ -465,7 +465,7 @@ namespace Talrenia.AspNetCore.Mvc
 		/// <summary>
 		///     Return absolute url
 		/// </summary>
-		/// <param name="url">V rb</param>
+		/// <param name="url">The URL helper of the current request</param>
 		/// <param name="controllerName">controllerName</param>
 		/// <param name="actionName">actionName</param>
 		/// <param name="routeValues">routeValues</param>
