@@ -1076,7 +1076,7 @@ function " + fieldData + "() { ";
 			// from the list is appended as "{value} - Invalid" so it can still be selected.
 			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
-				if (!LookupValues.Any(a => a.Value == (CurrentValue ?? "")))
+				if (!LookupValues.Any(a => a.Value == CurrentValue))
 					LookupValues.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
 			}
 
@@ -1104,7 +1104,7 @@ function " + fieldData + "() { ";
 
 			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
-				if (!LookupValues.Any(a => a.Value == (CurrentValue ?? "")))
+				if (!LookupValues.Any(a => a.Value == CurrentValue))
 					LookupValues.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
 			}
 
@@ -1133,7 +1133,7 @@ function " + fieldData + "() { ";
 
 			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
-				if (!Codes.Any(a => a.Value == (CurrentValue ?? "")))
+				if (!Codes.Any(a => a.Value == CurrentValue))
 					Codes.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
 			}
 
@@ -1153,7 +1153,7 @@ function " + fieldData + "() { ";
 
 			if (ShowInvalid && !string.IsNullOrEmpty(CurrentValue))
 			{
-				if (!codes.Any(a => a.Value == (CurrentValue ?? "")))
+				if (!codes.Any(a => a.Value == CurrentValue))
 					codes.Add(new SelectListItem() { Text = CurrentValue + " - Invalid", Value = CurrentValue });
 			}
 
